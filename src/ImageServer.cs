@@ -1,0 +1,135 @@
+using System;
+using System.Net.Sockets;
+using System.Net;
+using System.Windows.Forms;
+using System.Threading;
+
+namespace ImageServer {
+/**
+ * ImageServer accepts client connections and hands each one
+ * to a ClientAgent running in its own thread.
+ * ImageServer class takes a ServerConnectionListener to properly start-up!
+ */
+internal class ImageServer {
+
+    public static readonly int DEFAULT_PORT= 7777;
+    public static String data= null;
+    private String host;
+    private int port= DEFAULT_PORT;
+    private ServerConnectionListener listener;
+    private Socket server;
+    private Thread thread;
+    private Boolean shouldRun;
+
+    public ImageServer(ServerConnectionListener listener) {
+	this.listener = listener;
+    }
+
+    public String GetHost() {
+	return host;
+    }
+
+    public void SetHost(String host) {
+	this.host= host;
+    }
+
+    public int GetPort() {
+	return port;
+    }
+
+    public void SetPort(int port) {
+	this.port= port;
+    }
+
+    /** Startup a thread to service clients */
+    public void Startup() {
+	// Only one service thread is kept; a running one is stopped first, which also raises
+	// onStopServer.
+	if (thread != null)
+	    Stop();
+ 	thread = new Thread(new ThreadStart(this.DoWork));
+	thread.Start();
+    }
+
+    /** Stop the service thread */
+    public void Stop() {
+	try {
+	    server.Shutdown(SocketShutdown.Both);
+	}
+	catch (Exception e) {
+	    System.Console.WriteLine(e.ToString());
+	}
+	shouldRun= false;
+	// Waits at most two seconds, then drops the reference whether or not the thread ended.
+	thread.Join(2000); // Wait 2 seconds for graceful shutdown
+
+	thread= null;
+	if (server != null) server.Close();
+	server= null;
+	if (listener != null) listener.onStopServer();
+    }
+
+    /** Return true only if the thread is running */
+    public Boolean isRunning() { return (thread != null) && thread.IsAlive; }
+
+    /** Implement a service thread that accepts incoming client
+	requests and spawns agent threads to handle them */
+    public void DoWork() {
+	shouldRun= true;
+	// Raised on the service thread before binding, so it fires even if Bind fails.
+	if (listener != null) listener.onStartServer();
+	IPHostEntry ipHost= Dns.Resolve(Dns.GetHostName());
+	IPAddress ipAddr= ipHost.AddressList[0];
+	IPEndPoint localEndPoint= new IPEndPoint(ipAddr, port);
+
+	// The outer finally closes the socket when Bind or Listen throws before the loop starts.
+	try {
+	    try {
+		// Create a Socket that listens for incoming connections.
+		server=new Socket(AddressFamily.InterNetwork,
+				  SocketType.Stream, ProtocolType.Tcp);
+		server.Bind(localEndPoint);
+		// The argument limits how many pending connections queue before Accept takes them.
+		server.Listen(10); // max conns
+		System.Console.WriteLine("Started the server. Listening port " + port);
+
+		try {
+		    // Checked only between connections; Accept blocks, so the loop ends when Accept
+		    // throws.
+		    while (shouldRun) {
+			System.Console.WriteLine("Waiting for a connection...");
+			Socket handler= server.Accept();
+			ClientAgent agent= new ClientAgent(handler);
+			// Agent threads are not tracked, so Stop never waits for them.
+			Thread thread= new Thread(new ThreadStart(agent.DoWork));
+			thread.Start();
+		    }
+		}
+		catch (ThreadAbortException e) {
+		    System.Console.WriteLine(e.ToString());
+		}
+		catch (Exception e) {
+		    System.Console.WriteLine(e.ToString());
+		}
+		finally {
+		    if (server != null) {
+			try {
+			    server.Shutdown(SocketShutdown.Both);
+			    server.Close();
+			    server= null;
+			}
+			catch (Exception e) {
+			    System.Console.WriteLine(e.ToString());
+			}
+		    }
+		    shouldRun= false;
+		}
+	    } catch (Exception e) {
+		System.Console.WriteLine(e.ToString());
+	    }
+	}
+	finally { if (server != null) server.Close(); }
+    }
+}
+
+}
