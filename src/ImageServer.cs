@@ -14,7 +14,7 @@ internal class ImageServer {
 
     public static readonly int DEFAULT_PORT= 7777;
     public static String data= null;
-    private String host;
+    private String host= Dns.GetHostName();
     private int port= DEFAULT_PORT;
     private ServerConnectionListener listener;
     private Socket server;
@@ -78,7 +78,7 @@ internal class ImageServer {
 	shouldRun= true;
 	// Raised on the service thread before binding, so it fires even if Bind fails.
 	if (listener != null) listener.onStartServer();
-	IPHostEntry ipHost= Dns.Resolve(Dns.GetHostName());
+	IPHostEntry ipHost= Dns.Resolve(host);
 	IPAddress ipAddr= ipHost.AddressList[0];
 	IPEndPoint localEndPoint= new IPEndPoint(ipAddr, port);
 
