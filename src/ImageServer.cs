@@ -60,11 +60,11 @@ internal class ImageServer {
 	    System.Console.WriteLine(e.ToString());
 	}
 	shouldRun= false;
+	if (server != null) server.Close();
 	// Waits at most two seconds, then drops the reference whether or not the thread ended.
-	thread.Join(2000); // Wait 2 seconds for graceful shutdown
+	if (thread != null) thread.Join(2000); // Wait 2 seconds for graceful shutdown
 
 	thread= null;
-	if (server != null) server.Close();
 	server= null;
 	if (listener != null) listener.onStopServer();
     }
@@ -78,15 +78,16 @@ internal class ImageServer {
 	shouldRun= true;
 	// Raised on the service thread before binding, so it fires even if Bind fails.
 	if (listener != null) listener.onStartServer();
-	IPHostEntry ipHost= Dns.Resolve(host);
-	IPAddress ipAddr= ipHost.AddressList[0];
-	IPEndPoint localEndPoint= new IPEndPoint(ipAddr, port);
+	Socket server= null;
 
 	// The outer finally closes the socket when Bind or Listen throws before the loop starts.
 	try {
 	    try {
+		IPHostEntry ipHost= Dns.Resolve(host);
+		IPAddress ipAddr= ipHost.AddressList[0];
+		IPEndPoint localEndPoint= new IPEndPoint(ipAddr, port);
 		// Create a Socket that listens for incoming connections.
-		server=new Socket(AddressFamily.InterNetwork,
+		this.server= server=new Socket(AddressFamily.InterNetwork,
 				  SocketType.Stream, ProtocolType.Tcp);
 		server.Bind(localEndPoint);
 		// The argument limits how many pending connections queue before Accept takes them.
@@ -122,10 +123,11 @@ internal class ImageServer {
 			    System.Console.WriteLine(e.ToString());
 			}
 		    }
-		    shouldRun= false;
+		    if (thread == Thread.CurrentThread) shouldRun= false;
 		}
 	    } catch (Exception e) {
 		System.Console.WriteLine(e.ToString());
+		if (listener != null) listener.onStopServer();
 	    }
 	}
 	finally { if (server != null) server.Close(); }

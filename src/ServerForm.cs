@@ -19,7 +19,6 @@ internal class ServerForm : Form, ServerConnectionListener {
 	start.Click+= (sender, e) => server.Startup();
 	Button stop= new Button();
 	stop.Text= "Stop";
-	// Stop on a server that never started throws.
 	stop.Click+= (sender, e) => { if (server.isRunning()) server.Stop(); };
 	status.Text= "Stopped";
 	foreach (Control control in new Control[] { stop, start, status }) {

@@ -42,6 +42,19 @@ public class ImageServerTests : ServerConnectionListener {
 	Assert.Equal(2, stopped);
 	Assert.False(server.isRunning());
 	Assert.Throws<SocketException>(() => new TcpClient("localhost", server.GetPort()));
+	new ImageServer(null).Stop();
+	// A port in use ends the start with onStopServer.
+	TcpListener busy= new TcpListener(IPAddress.Loopback, 0);
+	busy.Start();
+	server.SetPort(((IPEndPoint) busy.LocalEndpoint).Port);
+	server.Startup();
+	while (server.isRunning()) Thread.Sleep(10);
+	Assert.Equal(3, stopped);
+	busy.Stop();
+	server.SetHost("nosuchhost.invalid");
+	server.Startup();
+	while (server.isRunning()) Thread.Sleep(10);
+	Assert.Equal(5, stopped);
     }
 
     private ImageServer Start() {
