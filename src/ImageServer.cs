@@ -62,7 +62,7 @@ internal class ImageServer {
 	shouldRun= false;
 	if (server != null) server.Close();
 	// Waits at most two seconds, then drops the reference whether or not the thread ended.
-	if (thread != null) thread.Join(2000); // Wait 2 seconds for graceful shutdown
+	if (thread != null) thread.Join(2000);
 
 	thread= null;
 	server= null;
@@ -91,7 +91,7 @@ internal class ImageServer {
 				  SocketType.Stream, ProtocolType.Tcp);
 		server.Bind(localEndPoint);
 		// The argument limits how many pending connections queue before Accept takes them.
-		server.Listen(10); // max conns
+		server.Listen(10);
 		System.Console.WriteLine("Started the server. Listening port " + port);
 
 		try {
