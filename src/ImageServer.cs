@@ -102,8 +102,8 @@ internal class ImageServer {
 			Socket handler= server.Accept();
 			ClientAgent agent= new ClientAgent(handler);
 			// Agent threads are not tracked, so Stop never waits for them.
-			Thread thread= new Thread(new ThreadStart(agent.DoWork));
-			thread.Start();
+			Thread agentThread= new Thread(new ThreadStart(agent.DoWork));
+			agentThread.Start();
 		    }
 		}
 		catch (ThreadAbortException e) {
