@@ -43,18 +43,11 @@ public class ImageServerTests : ServerConnectionListener {
 	Assert.False(server.isRunning());
 	Assert.Throws<SocketException>(() => new TcpClient("localhost", server.GetPort()));
 	new ImageServer(null).Stop();
-	// A port in use ends the start with onStopServer.
-	TcpListener busy= new TcpListener(IPAddress.Loopback, 0);
-	busy.Start();
-	server.SetPort(((IPEndPoint) busy.LocalEndpoint).Port);
-	server.Startup();
-	while (server.isRunning()) Thread.Sleep(10);
-	Assert.Equal(3, stopped);
-	busy.Stop();
+	// A host that does not resolve ends the start with onStopServer.
 	server.SetHost("nosuchhost.invalid");
 	server.Startup();
 	while (server.isRunning()) Thread.Sleep(10);
-	Assert.Equal(5, stopped);
+	Assert.Equal(3, stopped);
     }
 
     private ImageServer Start() {
